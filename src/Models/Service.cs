@@ -20,9 +20,9 @@ namespace BraviLin.Models
             {
                 if (IPv6 != null && IPv4 != null)
                 {
-                    // The two addresses are joined by an escaped line feed so the bound text shows
-                    // them on two lines.
-                    return IPv6 + "&#x0a;" + IPv4;
+                    // The two addresses are joined by a line feed so the bound text shows them on
+                    // two lines.
+                    return IPv6 + "\n" + IPv4;
                 }
                 else if(IPv6 != null)
                 {
