@@ -25,6 +25,7 @@ namespace BraviLin
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            log4net.Config.XmlConfigurator.Configure();
             Log.Info("Application Startup");
 
             // The handler is hooked up before the window and view model exist, because the view
