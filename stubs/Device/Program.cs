@@ -74,7 +74,7 @@ void Serve(TcpClient client)
     }
 }
 
-Thread Listen(IPAddress any)
+void Listen(IPAddress any)
 {
     var socket = new Socket(any.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
     if (any.AddressFamily == AddressFamily.InterNetworkV6)
@@ -104,10 +104,9 @@ Thread Listen(IPAddress any)
         }
     }) { IsBackground = true };
     thread.Start();
-    return thread;
 }
 
-Thread v4 = Listen(IPAddress.Any);
+Listen(IPAddress.Any);
 Listen(IPAddress.IPv6Any);
 Console.WriteLine("listening");
-v4.Join();
+Thread.Sleep(Timeout.Infinite);

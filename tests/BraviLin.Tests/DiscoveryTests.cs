@@ -22,11 +22,16 @@ namespace BraviLin.Tests
     public class DiscoveryTests : IDisposable
     {
         private readonly List<Process> devices = new List<Process>();
+        private readonly string ns = Environment.GetEnvironmentVariable("DEVICE_NETNS");
+
+        public DiscoveryTests()
+        {
+            // Outside the private namespace, a test would send to the machine's own network.
+            Assert.False(string.IsNullOrEmpty(ns), "DEVICE_NETNS is unset: run the tests with tests/run");
+        }
 
         private Process StartDevice(params string[] args)
         {
-            string ns = Environment.GetEnvironmentVariable("DEVICE_NETNS");
-            Assert.False(string.IsNullOrEmpty(ns), "DEVICE_NETNS is unset: run the tests with tests/run");
             var start = new ProcessStartInfo("ip") { RedirectStandardOutput = true };
             foreach (string arg in new[] { "netns", "exec", ns, "dotnet", Path.Combine(AppContext.BaseDirectory, "Device.dll") }.Concat(args))
             {
