@@ -53,7 +53,7 @@ namespace BraviLin
             // not read back.
             string logfilename = Environment.GetFolderPath((Environment.SpecialFolder.LocalApplicationData)) + "\\Torrolin\\BraviLin" + "\\" + "log.txt";
             var messageBoxService = new MvvmDialogs.DialogService();
-            messageBoxService.ShowMessageBox((INotifyPropertyChanged)app.DataContext, "Oops, something went wrong and the application must close. Please find a report on the issue at: " + logfilename + Environment.NewLine + "If the problem persist, please contact Torrolin.", "Unhandled Error");
+            messageBoxService.ShowMessageBox((INotifyPropertyChanged)app?.DataContext, "Oops, something went wrong and the application must close. Please find a report on the issue at: " + logfilename + Environment.NewLine + "If the problem persist, please contact Torrolin.", "Unhandled Error");
             var e = (Exception)args.ExceptionObject;
             // The fatal entry is written only after the message box returns, so it waits for the
             // user to dismiss the box.

@@ -7,7 +7,8 @@ using System.Net.Sockets;
 namespace BraviLin.Models
 {
     /// <summary>
-    /// Equality is by Device.MacAddress, so Device must be set before Equals is called.
+    /// Equality is by Device.MacAddress, so Device must be set before Equals is called. A Device
+    /// without a MAC address, as a failed query leaves it, equals only its own Service.
     /// </summary>
     class Service : IEquatable<Service>
     {
@@ -118,7 +119,7 @@ namespace BraviLin.Models
 
         public bool Equals(Service other)
         {
-            return this.Device.MacAddress == other.Device.MacAddress;
+            return ReferenceEquals(this, other) || (this.Device.MacAddress != null && this.Device.MacAddress == other.Device.MacAddress);
         }
     }
 }

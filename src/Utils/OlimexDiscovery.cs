@@ -68,10 +68,11 @@ namespace BraviLin.Utils
                     {
                         new_service.Device = await GetDeviceInfo(new_service);
 
-                        // Single throws when no listed device has this MAC, or more than one does.
+                        // Single throws when no listed device has this MAC (a device without one
+                        // matches none), or more than one does.
                         // The catch then appends the device as new, otherwise it replaces the old
                         // entry in place.
-                        var oldService = services.Single(serv => serv.Device.MacAddress == new_service.Device.MacAddress);
+                        var oldService = services.Single(serv => serv.Equals(new_service));
 
                         var index = services.IndexOf(oldService);
                         services.RemoveAt(index);
@@ -186,6 +187,7 @@ namespace BraviLin.Utils
             {
                 udpServer.ExclusiveAddressUse = false;
                 udpServer.JoinMulticastGroup((int)index, group);
+                udpServer.Client.Close();
                 udpServer.Client = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
                 // Turning IPv6Only off makes the socket dual-mode, so it can accept IPv4-mapped
                 // traffic.
@@ -235,24 +237,26 @@ namespace BraviLin.Utils
         private async Task<Device> GetDeviceInfo(Service service) {
             var url = service.Url + "/info";
             try {
-                var request = new HttpClient() { DefaultRequestHeaders = { Accept = { new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json") } }, Timeout = new TimeSpan(0, 0, 6) };;
-                var response = await request.GetAsync(url);
-                var jsonString = await response.Content.ReadAsStringAsync();
-                var device = JsonConvert.DeserializeObject<Device>(jsonString);
-                device.Uptime = (TimeSpan.FromSeconds(Convert.ToDouble(device.Uptime))).ToString(@"d\d\ hh\:mm\:ss");
-
-                // Serial prefix 1039 means ETX8, and 1060 or 1061 means MGT501. Any other prefix
-                // leaves DeviceType unset.
-                if (device.SerialNumber.StartsWith("1039"))
+                using (var request = new HttpClient() { DefaultRequestHeaders = { Accept = { new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json") } }, Timeout = new TimeSpan(0, 0, 6) })
+                using (var response = await request.GetAsync(url))
                 {
-                    device.DeviceType = "ETX8";
-                }
-                else if (device.SerialNumber.StartsWith("1060") || device.SerialNumber.StartsWith("1061"))
-                {
-                    device.DeviceType = "MGT501";
-                }
+                    var jsonString = await response.Content.ReadAsStringAsync();
+                    var device = JsonConvert.DeserializeObject<Device>(jsonString);
+                    device.Uptime = (TimeSpan.FromSeconds(Convert.ToDouble(device.Uptime))).ToString(@"d\d\ hh\:mm\:ss");
 
-                return device;
+                    // Serial prefix 1039 means ETX8, and 1060 or 1061 means MGT501. Any other prefix
+                    // leaves DeviceType unset.
+                    if (device.SerialNumber.StartsWith("1039"))
+                    {
+                        device.DeviceType = "ETX8";
+                    }
+                    else if (device.SerialNumber.StartsWith("1060") || device.SerialNumber.StartsWith("1061"))
+                    {
+                        device.DeviceType = "MGT501";
+                    }
+
+                    return device;
+                }
             } catch (Exception e) {
                 Console.WriteLine(e);
                 return new Device();

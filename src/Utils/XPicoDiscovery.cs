@@ -59,7 +59,7 @@ namespace BraviLin.Utils
 
                         // if the service already exists, retain it's ip addresses
                         // and replace the service with the new one
-                        Service s = services.Single(serv => serv.Device.MacAddress == new_service.Device.MacAddress);
+                        Service s = services.Single(serv => serv.Equals(new_service));
                         int i = services.IndexOf(s);
                         services.RemoveAt(i);
                         // Removing at the same index in both lists only works while they stay
@@ -92,8 +92,8 @@ namespace BraviLin.Utils
                 List<Service> removeServices = new List<Service>();
                 foreach(Service service in xpicoServices)
                 {
-                    // List.Contains uses Service.Equals, so this matches by MAC address, not by
-                    // reference.
+                    // List.Contains uses Service.Equals, so this matches by MAC address, and by
+                    // reference only for a device without one.
                     if (!discoveredServices.Contains(service))
                     {
                         removeServices.Add(service);

@@ -159,7 +159,7 @@ namespace BraviLin.ViewModels
                             return true;
                         }
                         fwMgr.IsPortAllowed(null, NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, port, null, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP, out allowed, out restricted);
-                        return false;
+                        return (bool)allowed;
                     }
                 } catch (Exception e)
                 {

@@ -153,5 +153,22 @@ namespace BraviLin.Tests
             d = Find(services, "00:80:a3:00:00:03").Device;
             Assert.Equal(("gw100", "1001", "7200", "v1", "MGT100"), (d.Hostname, d.SerialNumber, d.Uptime, d.Tag, d.DeviceType));
         }
+
+        [Fact]
+        public async Task XpicoGatewaysThatCannotBeReadStayListedOnceEach()
+        {
+            var services = new ObservableCollection<Service>();
+            var discoverer = new XpicoDiscovery();
+            var replies = new List<UDPResponse>
+            {
+                new UDPResponse(new byte[] { 0x00, 0x00, 0x00, 0xF7 }, new IPEndPoint(IPAddress.Parse("10.77.0.4"), XpicoDiscovery.DISCOVERY_PORT)),
+                new UDPResponse(new byte[] { 0x00, 0x00, 0x00, 0xF7 }, new IPEndPoint(IPAddress.Parse("10.77.0.5"), XpicoDiscovery.DISCOVERY_PORT)),
+            };
+
+            await discoverer.queryResponses(replies, true, services);
+            await discoverer.queryResponses(replies, true, services);
+
+            Assert.Equal(new[] { "10.77.0.4", "10.77.0.5" }, services.Select(s => s.IPv4));
+        }
     }
 }
