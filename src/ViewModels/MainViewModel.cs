@@ -135,17 +135,17 @@ namespace BraviLin.ViewModels
 
                     if (!(bool)allowed)
                     {
-                        var iprt = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
-                        iprt.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                        iprt.Description = "Allow Eltetor UDP Discovery.";
-                        iprt.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
-                        iprt.Enabled = true;
-                        iprt.InterfaceTypes = "All";
-                        iprt.Name = "ElteTor UDP Discovery";
-                        iprt.Protocol = 17; // udp
-                        iprt.LocalPorts = port.ToString();
-                        var fbpType2 = Type.GetTypeFromProgID(("HNetCfg.FwPolicy2"));
-                        var firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(fbpType2);
+                        var firewallRule = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                        firewallRule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                        firewallRule.Description = "Allow Eltetor UDP Discovery.";
+                        firewallRule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
+                        firewallRule.Enabled = true;
+                        firewallRule.InterfaceTypes = "All";
+                        firewallRule.Name = "ElteTor UDP Discovery";
+                        firewallRule.Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP;
+                        firewallRule.LocalPorts = port.ToString();
+                        var firewallPolicyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+                        var firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(firewallPolicyType);
 
                         // Rules are matched by name only, so a second rule with the same name is
                         // never added.
@@ -155,7 +155,7 @@ namespace BraviLin.ViewModels
                         }).FirstOrDefault();
                         if (oldRule == null)
                         {
-                            firewallPolicy.Rules.Add(iprt);
+                            firewallPolicy.Rules.Add(firewallRule);
                             return true;
                         }
                         fwMgr.IsPortAllowed(null, NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, port, null, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP, out allowed, out restricted);
@@ -231,13 +231,13 @@ namespace BraviLin.ViewModels
             await xpicoDiscoverer.IPv4Discovery(Services);
             // The firewall checks run after discovery, so a rule added here only helps the next
             // discovery.
-            if (!CheckFirewall((int)OlimexDiscovery.DISCOVERY_PORT))
+            if (!CheckFirewall(OlimexDiscovery.DISCOVERY_PORT))
             {
                 await dialogCoordinator.ShowMessageAsync(this, "Discovery Failed", "An issue occured while sending message on port " + OlimexDiscovery.DISCOVERY_PORT + ". Please check firewall settings.");
             }
-            if (!CheckFirewall(30718))
+            if (!CheckFirewall(XpicoDiscovery.DISCOVERY_PORT))
             {
-                await dialogCoordinator.ShowMessageAsync(this, "Discovery Failed", "An issue occured while sending message on port " + 30718 + ". Please check firewall settings.");
+                await dialogCoordinator.ShowMessageAsync(this, "Discovery Failed", "An issue occured while sending message on port " + XpicoDiscovery.DISCOVERY_PORT + ". Please check firewall settings.");
             }
         }
 
