@@ -54,7 +54,7 @@ namespace BraviLin.Utils
         /// </summary>
         public async Task queryResponses(List<UDPResponse> responses, bool removeOld, ObservableCollection<Service> services) {
             List<Service> discoveredServices = new List<Service>();
-            var localIPs = Dns.GetHostAddresses(Dns.GetHostName().ToString());
+            var localIPs = Dns.GetHostAddresses(Dns.GetHostName());
 
 
             foreach (UDPResponse res in responses)
@@ -160,12 +160,11 @@ namespace BraviLin.Utils
         public async Task IPv6Discovery(ObservableCollection<Service> services)
         {
             byte[] data = Encoding.UTF8.GetBytes(DISCOVERY_STRING);
-            IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, DISCOVERY_PORT);
 
             IPEndPoint localEp = new IPEndPoint(IPAddress.IPv6Any, DISCOVERY_PORT);
             var inEndPoint = new IPEndPoint(IPAddress.IPv6Any, DISCOVERY_PORT);
             // check for local ipv6 address
-            foreach(var ipAddress in Dns.GetHostAddresses(Dns.GetHostName().ToString())) {
+            foreach(var ipAddress in Dns.GetHostAddresses(Dns.GetHostName())) {
                 if (ipAddress.AddressFamily.Equals(AddressFamily.InterNetworkV6))
                 {
                     if (!ipAddress.IsIPv6LinkLocal && !ipAddress.IsIPv6Teredo)
@@ -215,19 +214,19 @@ namespace BraviLin.Utils
          /// returns whatever arrived. Any exception ends collection.
          /// </summary>
          private List<UDPResponse> WaitForResponses(UdpClient udpServer, IPEndPoint inEndPoint) {
-            var arrayOfBytes = new List<UDPResponse>();
+            var responses = new List<UDPResponse>();
             try { 
                 while (true)
                 {
                     byte[] receiveBuffer = udpServer.Receive(ref inEndPoint);
-                    arrayOfBytes.Add(new UDPResponse(receiveBuffer, inEndPoint));
+                    responses.Add(new UDPResponse(receiveBuffer, inEndPoint));
                 }
             }
             catch (Exception e) {
                 Console.WriteLine(e.Message);
                 udpServer.Close();
             }
-            return arrayOfBytes;
+            return responses;
         }
 
         /// <summary>

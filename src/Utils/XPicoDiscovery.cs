@@ -29,11 +29,11 @@ namespace BraviLin.Utils
 
         public const int DISCOVERY_PORT = 30718;
 
-        private List<Service> xpicoServices = new List<Service>();
         /// <summary>
         /// Discovery-side list kept index for index with the caller's collection; queryResponses
         /// depends on both staying aligned.
         /// </summary>
+        private List<Service> xpicoServices = new List<Service>();
         private const Int32 TIMEOUT = 10 * 1000;
 
         public async Task queryResponses(List<UDPResponse> responses, bool removeOld, ObservableCollection<Service> services)
@@ -109,7 +109,6 @@ namespace BraviLin.Utils
 
         public async Task IPv4Discovery(ObservableCollection<Service> services)
         {
-            byte[] bytes = DISCOVERY_PACKET;
             IPEndPoint broadcast = new IPEndPoint(IPAddress.Broadcast, XpicoDiscovery.DISCOVERY_PORT);
             IPEndPoint from = new IPEndPoint(IPAddress.Any, XpicoDiscovery.DISCOVERY_PORT);
             IPEndPoint inEndPoint = new IPEndPoint(IPAddress.Any, XpicoDiscovery.DISCOVERY_PORT);
@@ -133,7 +132,7 @@ namespace BraviLin.Utils
                     udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     udpClient.Client.Bind(from);
                     // 4 is the length of DISCOVERY_PACKET.
-                    udpClient.Send(bytes, 4, broadcast);
+                    udpClient.Send(DISCOVERY_PACKET, 4, broadcast);
                     udpClient.Close();
                 }
 
