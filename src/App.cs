@@ -21,7 +21,7 @@ namespace BraviLin
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private static MainWindow app;
+        private static MainWindow mainWindow;
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -34,10 +34,10 @@ namespace BraviLin
             AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionOccured;
             Log.Info("Starting App");
             LogMachineDetails();
-            app = new MainWindow();
+            mainWindow = new MainWindow();
             var viewmodel = new MainViewModel(DialogCoordinator.Instance);
-            app.DataContext = viewmodel;
-            app.Show();
+            mainWindow.DataContext = viewmodel;
+            mainWindow.Show();
 
             // A single argument from a file type association is only logged. Any other argument
             // count is ignored.
@@ -53,7 +53,7 @@ namespace BraviLin
             // not read back.
             string logfilename = Environment.GetFolderPath((Environment.SpecialFolder.LocalApplicationData)) + "\\Torrolin\\BraviLin" + "\\" + "log.txt";
             var messageBoxService = new MvvmDialogs.DialogService();
-            messageBoxService.ShowMessageBox((INotifyPropertyChanged)app?.DataContext, "Oops, something went wrong and the application must close. Please find a report on the issue at: " + logfilename + Environment.NewLine + "If the problem persist, please contact Torrolin.", "Unhandled Error");
+            messageBoxService.ShowMessageBox((INotifyPropertyChanged)mainWindow?.DataContext, "Oops, something went wrong and the application must close. Please find a report on the issue at: " + logfilename + Environment.NewLine + "If the problem persist, please contact Torrolin.", "Unhandled Error");
             var e = (Exception)args.ExceptionObject;
             // The fatal entry is written only after the message box returns, so it waits for the
             // user to dismiss the box.
